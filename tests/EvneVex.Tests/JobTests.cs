@@ -130,7 +130,7 @@ namespace EvneVex.Tests
             Assert.StartsWith("# 4 returned product(s) — shop/prod", output);
             Assert.Contains("pratica 501 | PADELLA-28 x1 Padella antiaderente 28 cm | received 2026-12-04 10:00 at Magazzino | refund InGestione | pending", output);
             Assert.Contains("received 2026-12-03 at Vettore | refund Gestito | handled", output);
-            Assert.StartsWith("# 2 returned product(s)", api.Run("rientri --pending").Out);
+            Assert.Matches(@"^# 2 returned product\(s\) — shop/prod — pending\n(pratica .* \| pending\n){2}$", api.Run("rientri --pending").Out);
             Assert.StartsWith("# 1 returned product(s)", api.Run("rientri --sku padella-28").Out);
             Assert.Equal(2, JsonNode.Parse(api.Run("rientri --pratica 497 --json").Out)!.AsArray().Count);
         }
