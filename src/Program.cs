@@ -91,8 +91,7 @@ namespace EvneVex
         public static async Task<int> RunAsync(string[] argv, CancellationToken ct)
         {
             Args args = new Args(argv);
-            string? command = args.Command;
-            if (command is null || command is "help")
+            if (args.Command is null or "help")
             {
                 Console.WriteLine(Help);
                 // A bare call with no command and no --help prints the help and exits 2 as a usage
