@@ -19,14 +19,13 @@ namespace EvneVex.Scrambling
                 Random random = Random.Shared;
                 for (int i = 0; i < span.Length; i++)
                 {
-                    char replacement = state.value[i] switch
+                    span[i] = state.value[i] switch
                     {
                         >= 'a' and <= 'z' => (char)('a' + random.Next(26)),
                         >= 'A' and <= 'Z' => (char)('A' + random.Next(26)),
                         >= '0' and <= '9' when state.digits => (char)('0' + random.Next(10)),
                         _ => state.value[i],
                     };
-                    span[i] = replacement;
                 }
             });
         }
